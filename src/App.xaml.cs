@@ -4,6 +4,7 @@ using System.IO.Pipes;
 using System.Threading;
 using System.Windows;
 using Prism.Ioc;
+using TalleDex.ViewModels;
 using TalleDex.Views;
 
 namespace TalleDex
@@ -46,6 +47,13 @@ namespace TalleDex
         protected override Window CreateShell()
         {
             return Container.Resolve<MainWindowView>();
+        }
+
+        protected override void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterSingleton<MainWindowViewModel>();
+            containerRegistry.RegisterDialog<TipDialogView, TipDialogViewModel>();
+            containerRegistry.RegisterDialog<PasswordDialogView, PasswordDialogViewModel>();
         }
 
         private readonly LinkedList<Action> exitCallbacks = new LinkedList<Action>();

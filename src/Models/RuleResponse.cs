@@ -1,0 +1,6 @@
+namespace TalleDex.Models;
+
+public class RuleResponse
+{
+    public string Content { get; set; } = string.Empty;
+}

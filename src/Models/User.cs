@@ -1,0 +1,6 @@
+namespace TalleDex.Models;
+
+public class User
+{
+    public string Name { get; set; } = null!;
+}

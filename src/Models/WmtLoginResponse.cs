@@ -1,0 +1,8 @@
+namespace TalleDex.Models;
+
+public class WmtLoginResponse
+{
+    public string AccessToken { get; set; } = null!;
+
+    public string RefreshToken { get; set; } = null!;
+}
