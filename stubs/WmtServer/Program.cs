@@ -20,7 +20,7 @@ public class Program
         builder.WebHost.UseUrls(Read("Wmt.json")["BaseAddress"]!.GetValue<string>());
         var app = builder.Build();
         var enterprise = data["enterprise"]!;
-        var tid = enterprise["id"]!.GetValue<int>();
+        var enterpriseId = enterprise["id"]!.GetValue<int>();
         var accounts = data["accounts"]!.AsArray().Select(account => account!.AsObject()).ToList();
         var tokens = new Dictionary<JsonObject, (string Access, string Refresh)>();
 
@@ -38,13 +38,13 @@ public class Program
         }
 
         app.MapGet("/enterprises", (string name) =>
-            name == enterprise["name"]!.GetValue<string>() ? Results.Ok(tid) : Fail("企业不存在"));
+            name == enterprise["name"]!.GetValue<string>() ? Results.Ok(enterpriseId) : Fail("企业不存在"));
         app.MapPost("/login", (JsonObject body) =>
         {
             lock (tokens)
             {
                 var account = accounts.FirstOrDefault(item => item["account"]!.GetValue<string>() == body["account"]?.GetValue<string>());
-                if (body["tid"]?.GetValue<int>() != tid || account == null)
+                if (body["tid"]?.GetValue<int>() != enterpriseId || account == null)
                 {
                     return Fail("账号不存在");
                 }
@@ -56,7 +56,7 @@ public class Program
             lock (tokens)
             {
                 var account = Authorize(request);
-                return account == null || tid != enterprise["id"]!.GetValue<int>() ? Fail("登录已失效") : Results.Ok(new { name = account["name"]!.GetValue<string>() });
+                return account == null || tid != enterpriseId ? Fail("登录已失效") : Results.Ok(new { name = account["name"]!.GetValue<string>() });
             }
         });
         app.MapGet("/node", (HttpRequest request) =>
@@ -78,7 +78,7 @@ public class Program
             lock (tokens)
             {
                 var account = Authorize(request);
-                if (account == null || body["tid"]?.GetValue<int>() != tid || tokens[account].Refresh != body["refreshToken"]?.GetValue<string>())
+                if (account == null || body["tid"]?.GetValue<int>() != enterpriseId || tokens[account].Refresh != body["refreshToken"]?.GetValue<string>())
                 {
                     return Fail("登录已失效");
                 }
