@@ -1,3 +1,4 @@
+using System.Net;
 using TalleDex.Models;
 using TalleDex.Services;
 
@@ -21,9 +22,9 @@ public class WmtServiceTests
     {
         var (tid, session) = await Login("alice", "alice123");
         Assert.Equal("张丽", (await service.GetUser(tid, session.AccessToken)).Name);
-        Assert.Equal("密码错误", (await Assert.ThrowsAsync<Exception>(() => service.Login(tid, "alice", "wrong"))).Message);
-        Assert.Equal("账号不存在", (await Assert.ThrowsAsync<Exception>(() => service.Login(tid, "nobody", "alice123"))).Message);
-        Assert.Equal("企业不存在", (await Assert.ThrowsAsync<Exception>(() => service.GetIdByName("无此企业"))).Message);
+        Assert.Equal("密码错误", (await Assert.ThrowsAsync<HttpRequestException>(() => service.Login(tid, "alice", "wrong"))).Message);
+        Assert.Equal("账号不存在", (await Assert.ThrowsAsync<HttpRequestException>(() => service.Login(tid, "nobody", "alice123"))).Message);
+        Assert.Equal("企业不存在", (await Assert.ThrowsAsync<HttpRequestException>(() => service.GetIdByName("无此企业"))).Message);
     }
 
     [Fact]
@@ -31,7 +32,8 @@ public class WmtServiceTests
     {
         var (tid, first) = await Login("alice", "alice123");
         var (_, second) = await Login("alice", "alice123");
-        Assert.Equal("登录已失效", (await Assert.ThrowsAsync<Exception>(() => service.GetUser(tid, first.AccessToken))).Message);
+        var ended = await Assert.ThrowsAsync<HttpRequestException>(() => service.GetUser(tid, first.AccessToken));
+        Assert.Equal(("登录已失效", HttpStatusCode.Unauthorized), (ended.Message, ended.StatusCode));
         Assert.Equal("张丽", (await service.GetUser(tid, second.AccessToken)).Name);
     }
 
@@ -41,17 +43,17 @@ public class WmtServiceTests
         var (tid, session) = await Login("alice", "alice123");
         var refreshed = await service.RefreshToken(tid, session.AccessToken, session.RefreshToken);
         Assert.Equal("张丽", (await service.GetUser(tid, refreshed.AccessToken)).Name);
-        await Assert.ThrowsAsync<Exception>(() => service.GetUser(tid, session.AccessToken));
-        await Assert.ThrowsAsync<Exception>(() => service.RefreshToken(tid, refreshed.AccessToken, session.RefreshToken));
+        await Assert.ThrowsAsync<HttpRequestException>(() => service.GetUser(tid, session.AccessToken));
+        await Assert.ThrowsAsync<HttpRequestException>(() => service.RefreshToken(tid, refreshed.AccessToken, session.RefreshToken));
     }
 
     [Fact]
     public async Task ModifyPassword_ChecksEachField_ThenTheNewPasswordLogsIn()
     {
         var (tid, session) = await Login("bob", "bob123");
-        Assert.Equal("原密码错误", (await Assert.ThrowsAsync<Exception>(() => service.ModifyPassword("wrong", "new123", "new123", session.AccessToken))).Message);
-        Assert.Equal("新密码不能为空", (await Assert.ThrowsAsync<Exception>(() => service.ModifyPassword("bob123", "", "", session.AccessToken))).Message);
-        Assert.Equal("两次输入的密码不一致", (await Assert.ThrowsAsync<Exception>(() => service.ModifyPassword("bob123", "new123", "new124", session.AccessToken))).Message);
+        Assert.Equal("原密码错误", (await Assert.ThrowsAsync<HttpRequestException>(() => service.ModifyPassword("wrong", "new123", "new123", session.AccessToken))).Message);
+        Assert.Equal("新密码不能为空", (await Assert.ThrowsAsync<HttpRequestException>(() => service.ModifyPassword("bob123", "", "", session.AccessToken))).Message);
+        Assert.Equal("两次输入的密码不一致", (await Assert.ThrowsAsync<HttpRequestException>(() => service.ModifyPassword("bob123", "new123", "new124", session.AccessToken))).Message);
         await service.ModifyPassword("bob123", "new123", "new123", session.AccessToken);
         var (_, renewed) = await Login("bob", "new123");
         Assert.Equal("王博", (await service.GetUser(tid, renewed.AccessToken)).Name);

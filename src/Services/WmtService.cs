@@ -11,7 +11,7 @@ using TalleDex.Models;
 namespace TalleDex.Services;
 
 /// <summary>
-/// Calls the Wmt server named by Wmt.json beside the program; a failed call throws the server's message.
+/// Calls the Wmt server named by Wmt.json beside the program; a failed call throws the server's message with its status code.
 /// </summary>
 public class WmtService
 {
@@ -75,7 +75,7 @@ public class WmtService
         var json = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode)
         {
-            throw new Exception(JsonNode.Parse(json)?["message"]?.GetValue<string>() ?? response.ReasonPhrase);
+            throw new HttpRequestException(JsonNode.Parse(json)?["message"]?.GetValue<string>() ?? response.ReasonPhrase, null, response.StatusCode);
         }
         return JsonSerializer.Deserialize<T>(json, Options)!;
     }

@@ -5,6 +5,8 @@ using Prism.Services.Dialogs;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Http;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -62,7 +64,13 @@ public class MainWindowViewModel : BindableBase
             var ls = JsonSerializer.Deserialize<LoginSetting>(loginSetting);
             enterpriseName = ls.EnterpriseName;
             account = ls.Account;
-            password = ls.Password;
+            try
+            {
+                password = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(ls.Password), null, DataProtectionScope.CurrentUser));
+            }
+            catch (Exception)
+            {
+            }
             passwordRemembered = true;
         }
     }
@@ -222,7 +230,7 @@ public class MainWindowViewModel : BindableBase
         CurrentUser = user;
         if (passwordRemembered)
         {
-            Save(LoginSettingName, new LoginSetting { EnterpriseName = enterpriseName, Account = account, Password = password });
+            Save(LoginSettingName, new LoginSetting { EnterpriseName = enterpriseName, Account = account, Password = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser)) });
         }
         else
         {
@@ -413,10 +421,13 @@ public class MainWindowViewModel : BindableBase
                 {
                     await wmtService.GetUser(tid, session!.AccessToken);
                 }
-                catch (Exception)
+                catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.Unauthorized)
                 {
                     Logout();
                     _ = ShowTip("账号在其它位置登录");
+                }
+                catch (Exception)
+                {
                 }
             }
             catch (Exception)
@@ -429,8 +440,8 @@ public class MainWindowViewModel : BindableBase
     public Task<bool> Confirm(string message, string? title = null)
     {
         tipTaskSource?.SetCanceled();
-        tipTaskSource = new TaskCompletionSource<bool>();
-        var task = tipTaskSource.Task;
+        var source = tipTaskSource = new TaskCompletionSource<bool>();
+        var task = source.Task;
         var dialogParameters = new DialogParameters
         {
             { "IsSuccess", false },
@@ -440,7 +451,7 @@ public class MainWindowViewModel : BindableBase
         };
         dialogService.ShowDialog("TipDialogView", dialogParameters, dr =>
         {
-            tipTaskSource.SetResult(dr.Result == ButtonResult.OK);
+            source.TrySetResult(dr.Result == ButtonResult.OK);
             tipTaskSource = null;
         });
         return task;
@@ -449,8 +460,8 @@ public class MainWindowViewModel : BindableBase
     public Task ShowTip(string message, string? title = null, bool isSuccess = false)
     {
         tipTaskSource?.SetCanceled();
-        tipTaskSource = new TaskCompletionSource<bool>();
-        var task = tipTaskSource.Task;
+        var source = tipTaskSource = new TaskCompletionSource<bool>();
+        var task = source.Task;
         var dialogParameters = new DialogParameters
         {
             { "IsSuccess", isSuccess },
@@ -460,7 +471,7 @@ public class MainWindowViewModel : BindableBase
         };
         dialogService.ShowDialog("TipDialogView", dialogParameters, dr =>
         {
-            tipTaskSource.SetResult(false);
+            source.TrySetResult(false);
             tipTaskSource = null;
         });
         return task;

@@ -56,21 +56,21 @@ public class Program
             lock (tokens)
             {
                 var account = Authorize(request);
-                return account == null || tid != enterpriseId ? Fail("登录已失效") : Results.Ok(new { name = account["name"]!.GetValue<string>() });
+                return account == null || tid != enterpriseId ? Expired() : Results.Ok(new { name = account["name"]!.GetValue<string>() });
             }
         });
         app.MapGet("/node", (HttpRequest request) =>
         {
             lock (tokens)
             {
-                return Authorize(request) == null ? Fail("登录已失效") : Results.Ok(Encrypt(data["node"]!.ToJsonString()));
+                return Authorize(request) == null ? Expired() : Results.Ok(Encrypt(data["node"]!.ToJsonString()));
             }
         });
         app.MapGet("/rule", (HttpRequest request) =>
         {
             lock (tokens)
             {
-                return Authorize(request) == null ? Fail("登录已失效") : Results.Ok(new { content = data["rule"]!.GetValue<string>() });
+                return Authorize(request) == null ? Expired() : Results.Ok(new { content = data["rule"]!.GetValue<string>() });
             }
         });
         app.MapPost("/refresh", (JsonObject body, HttpRequest request) =>
@@ -80,7 +80,7 @@ public class Program
                 var account = Authorize(request);
                 if (account == null || body["tid"]?.GetValue<int>() != enterpriseId || tokens[account].Refresh != body["refreshToken"]?.GetValue<string>())
                 {
-                    return Fail("登录已失效");
+                    return Expired();
                 }
                 return Issue(account);
             }
@@ -93,7 +93,7 @@ public class Program
                 var newPassword = body["newPassword"]?.GetValue<string>();
                 if (account == null)
                 {
-                    return Fail("登录已失效");
+                    return Expired();
                 }
                 if (account["password"]!.GetValue<string>() != body["originalPassword"]?.GetValue<string>())
                 {
@@ -122,6 +122,11 @@ public class Program
     private static IResult Fail(string message)
     {
         return Results.BadRequest(new { message });
+    }
+
+    private static IResult Expired()
+    {
+        return Results.Json(new { message = "登录已失效" }, statusCode: StatusCodes.Status401Unauthorized);
     }
 
     // The node travels as TalleDex's MainWindowViewModel.Decrypt reads it: AES-CBC, PKCS7, base64.
