@@ -14,21 +14,21 @@ namespace TalleDex
     /// </summary>
     public partial class App : Prism.Unity.PrismApplication
     {
-        public static readonly string XID = "664ADA6F-4A6B-462E-82BC-4D1A2FEB4BE4";
+        public static readonly string SingleInstanceId = "664ADA6F-4A6B-462E-82BC-4D1A2FEB4BE4";
         private Mutex mutex;
         
 
         protected override void OnStartup(StartupEventArgs e)
         {
-            bool handle;
+            bool createdNew;
             // Owning this named mutex marks the only running copy; the field keeps it alive.
-            mutex = new Mutex(true, XID, out handle);
+            mutex = new Mutex(true, SingleInstanceId, out createdNew);
 
-            if (!handle)    // app running
+            if (!createdNew)    // app running
             {
                 try
                 {
-                    using var pc = new NamedPipeClientStream(".", XID, PipeDirection.InOut);
+                    using var pc = new NamedPipeClientStream(".", SingleInstanceId, PipeDirection.InOut);
                     // Connecting is itself the signal; waits at most 5 ms, and failures are
                     // ignored.
                     pc.Connect(5);

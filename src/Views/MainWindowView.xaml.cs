@@ -25,7 +25,7 @@ namespace TalleDex.Views
         {
             while (true)
             {
-                using var server = new NamedPipeServerStream(App.XID, PipeDirection.InOut);
+                using var server = new NamedPipeServerStream(App.SingleInstanceId, PipeDirection.InOut);
                 await server.WaitForConnectionAsync();
                 if (WindowState == WindowState.Minimized)
                 {
