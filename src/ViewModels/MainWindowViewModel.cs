@@ -159,16 +159,16 @@ public class MainWindowViewModel : BindableBase
         {
             return null;
         }
-        var bes = File.ReadAllBytes(path);
-        return JsonNode.Parse(Encoding.UTF8.GetString(bes));
+        var bytes = File.ReadAllBytes(path);
+        return JsonNode.Parse(Encoding.UTF8.GetString(bytes));
     }
 
     private static void Save<T>(string name, T value)
     {
         var json = JsonSerializer.Serialize(value);
         var utf8NoBom = new UTF8Encoding(false);
-        var bes = utf8NoBom.GetBytes(json);
-        File.WriteAllBytes(GenerateWriteSettingName(name), bes);
+        var bytes = utf8NoBom.GetBytes(json);
+        File.WriteAllBytes(GenerateWriteSettingName(name), bytes);
     }
 
     private static void Delete(string name)
@@ -191,13 +191,13 @@ public class MainWindowViewModel : BindableBase
     {
         var assemblyName = Assembly.GetExecutingAssembly().GetName().Name;
         var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), assemblyName);
-        CreateDirectorey(directory);
+        CreateDirectory(directory);
         var settingDirectory = Path.Combine(directory, SettingDirectoryName);
-        CreateDirectorey(settingDirectory);
+        CreateDirectory(settingDirectory);
         return Path.Combine(settingDirectory, $"{name}.json");
     }
 
-    private static void CreateDirectorey(string path)
+    private static void CreateDirectory(string path)
     {
         if (!Directory.Exists(path))
         {
@@ -527,7 +527,7 @@ public class MainWindowViewModel : BindableBase
 
         public override string ConvertName(string name)
         {
-            var keys = Reg.Matches(name).ConvertAll(ins => ins.Value.ToLower());
+            var keys = Reg.Matches(name).ConvertAll(match => match.Value.ToLower());
             if (keys.Length == 0)
             {
                 return name;
