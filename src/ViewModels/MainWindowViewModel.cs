@@ -401,8 +401,7 @@ public class MainWindowViewModel : BindableBase
             await Task.Delay(TimeSpan.FromMinutes(5), token);
             try
             {
-                var session = await wmtService.RefreshToken(tid, this.session!.AccessToken, this.session!.RefreshToken);
-                this.session = session;
+                session = await wmtService.RefreshToken(tid, session!.AccessToken, session!.RefreshToken);
             }
             catch (Exception)
             {
@@ -441,7 +440,6 @@ public class MainWindowViewModel : BindableBase
     {
         tipTaskSource?.SetCanceled();
         var source = tipTaskSource = new TaskCompletionSource<bool>();
-        var task = source.Task;
         var dialogParameters = new DialogParameters
         {
             { "IsSuccess", false },
@@ -454,14 +452,13 @@ public class MainWindowViewModel : BindableBase
             source.TrySetResult(dr.Result == ButtonResult.OK);
             tipTaskSource = null;
         });
-        return task;
+        return source.Task;
     }
 
     public Task ShowTip(string message, string? title = null, bool isSuccess = false)
     {
         tipTaskSource?.SetCanceled();
         var source = tipTaskSource = new TaskCompletionSource<bool>();
-        var task = source.Task;
         var dialogParameters = new DialogParameters
         {
             { "IsSuccess", isSuccess },
@@ -474,7 +471,7 @@ public class MainWindowViewModel : BindableBase
             source.TrySetResult(false);
             tipTaskSource = null;
         });
-        return task;
+        return source.Task;
     }
 
     public Task ShowWarningTip(string message, string? title = null)
@@ -532,8 +529,7 @@ public class MainWindowViewModel : BindableBase
             {
                 return name;
             }
-            var propertyName = string.Join('_', keys);
-            return propertyName;
+            return string.Join('_', keys);
         }
     }
 }
